@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Threading.Tasks;
 
+[assembly: log4net.Config.XmlConfigurator]
+
 namespace PrintingUpdateService
 {
     class Program
