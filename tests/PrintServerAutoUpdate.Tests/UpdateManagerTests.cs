@@ -112,15 +112,32 @@ namespace PrintingUpdateService.Tests
             }
         }
 
-        [Fact]
-        public void NetDownloadWritesPublishedFile()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void NetDownloadWritesPublishedFile(bool reachable)
         {
             setRegistry("1", "1.0");
             UpdateManager manager = new UpdateManager();
             manager.isCheckUpdate();
             File.Delete(manager.DownloadOuputPath);
-            manager.NetDownload();
-            Assert.Equal(File.ReadAllBytes(updater), File.ReadAllBytes(manager.DownloadOuputPath));
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            if (!reachable)
+            {
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+            }
+            try
+            {
+                Assert.Equal(reachable, manager.NetDownload());
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+            }
+            if (reachable)
+            {
+                Assert.Equal(File.ReadAllBytes(updater), File.ReadAllBytes(manager.DownloadOuputPath));
+            }
         }
     }
 }

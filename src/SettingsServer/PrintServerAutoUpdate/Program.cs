@@ -23,16 +23,18 @@ namespace PrintingUpdateService
                 Task.Delay(10000).Wait();
                 Task.Delay((rnd.Next(500, 2000) * 10)).Wait();
                 log.Info("Latest version exists on GSBN.. Downloading new version...");
-                updateManager.NetDownload();
-                log.Info("Download Completed");
-                try
+                if (updateManager.NetDownload())
                 {
-                    log.Info("Executing update version of Printing Software : " + Constants.PATH + Constants.FILE_NAME);
-                    Process.Start(Constants.PATH + Constants.FILE_NAME);
-                }
-                catch (Exception ex)
-                {
-                    log.Error("Exception while executing update program is : " + ex);
+                    log.Info("Download Completed");
+                    try
+                    {
+                        log.Info("Executing update version of Printing Software : " + Constants.PATH + Constants.FILE_NAME);
+                        Process.Start(Constants.PATH + Constants.FILE_NAME);
+                    }
+                    catch (Exception ex)
+                    {
+                        log.Error("Exception while executing update program is : " + ex);
+                    }
                 }
             }
             else

@@ -143,9 +143,9 @@ namespace PrintingUpdateService
         }
 
         /// <summary>
-        /// To Download file using http
+        /// To Download file using http; false when the download failed
         /// </summary>
-        public void NetDownload()
+        public bool NetDownload()
         {
             try
             {
@@ -158,8 +158,9 @@ namespace PrintingUpdateService
                     client = null;
                 }
             }
-            catch (Exception)
-            {                
+            catch (Exception error)
+            {
+                log.Error("Exception occured while downloading updated version : " + error);
                 try
                 {
                     if (client != null)
@@ -172,7 +173,9 @@ namespace PrintingUpdateService
                 catch (Exception)
                 {
                 }
+                return false;
             }
+            return true;
         }
 
         /// <summary>
