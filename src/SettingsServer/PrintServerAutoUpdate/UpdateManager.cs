@@ -70,7 +70,7 @@ namespace PrintingUpdateService
         /// </summary>
         public UpdateManager()
         {
-            downloadOuputPath = @"C:\NetPrinting\Update\Flip Printing Software AutoUpdater.exe";
+            downloadOuputPath = Constants.PATH + Constants.FILE_NAME;
         }
 
         /// <summary>
